@@ -513,7 +513,7 @@ namespace TrinketModifiers
 
             FieldInfo field = shared.GetType().GetField(
                 "m_description",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                AnyInstance);
 
             string value = field?.GetValue(shared) as string;
             return value ?? string.Empty;
@@ -532,7 +532,7 @@ namespace TrinketModifiers
 
             FieldInfo instance = localization.GetField(
                 "instance",
-                BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                AnyStatic);
 
             object localizer = instance?.GetValue(null);
 
